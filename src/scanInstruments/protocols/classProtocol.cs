@@ -34,6 +34,7 @@ namespace InstrumentProtocols
                 {
                     msg = "{\"type\": \"patch\", \"pos\": " + _val.ToString() + "}";
                 }
+                ScanInstruments.MyClientPipe.WriteLine(msg);
             }
             catch
             {
