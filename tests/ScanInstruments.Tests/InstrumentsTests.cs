@@ -30,11 +30,10 @@ namespace ScanInstruments.Tests
         private readonly HostPipe host = new HostPipe();
         private readonly Instruments instruments = new Instruments();
 
+        // Keeps the tests out of the user's documents folder: with no HOME/Documents, the Personal folder is the working directory
         static InstrumentsTests()
         {
-            string home = Path.Combine(Path.GetTempPath(), "scaninstruments-tests");
-            Directory.CreateDirectory(home);
-            Environment.SetEnvironmentVariable("HOME", home);
+            Environment.SetEnvironmentVariable("HOME", Path.Combine(Path.GetTempPath(), "scaninstruments-tests"));
         }
 
         private static string Values(double _start)
@@ -64,6 +63,16 @@ namespace ScanInstruments.Tests
         {
             Assert.Equal(0, instruments.StartConnection(_console, _port, host.Name));
             instruments.SetNewScan(Scan, 6.5);
+        }
+
+        // Sends the scan, which hands it over to the protocol, and takes its six frames off the console
+        private void HandOverScan(ConsolePort _console)
+        {
+            instruments.SendScan2Machine(0);
+            for (int i = 0; i < 6; i++)
+            {
+                _console.ReadFrame();
+            }
         }
 
         public void Dispose()
@@ -133,11 +142,7 @@ namespace ScanInstruments.Tests
             using (ConsolePort console = new ConsolePort(7))
             {
                 Start(6, 7);
-                instruments.SendScan2Machine(0);
-                for (int i = 0; i < 6; i++)
-                {
-                    console.ReadFrame();
-                }
+                HandOverScan(console);
 
                 instruments.SendSinglePatch(0);
                 Assert.Equal("02-50-05-12-00-17-00-41-00-C1", BitConverter.ToString(console.ReadFrame()));
@@ -161,11 +166,7 @@ namespace ScanInstruments.Tests
                 Assert.NotNull(host.WaitFor("\"code\":12"));
                 Assert.Null(console.ReadFrame(500));
 
-                instruments.SendScan2Machine(0);
-                for (int i = 0; i < 6; i++)
-                {
-                    console.ReadFrame();
-                }
+                HandOverScan(console);
                 instruments.SendPaperWhite();
                 Assert.Equal("02-57-05-12-00-17-00-41-00-C8", BitConverter.ToString(console.ReadFrame()));
                 Assert.Equal(Paper, Hex(console.ReadFrame(), 3, 19));
