@@ -2,6 +2,8 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
+using InstrumentProtocols;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -203,12 +205,17 @@ namespace ScanInstruments.Tests
         public void APortThatIsNotThereIsReportedAtStartAndAtEachWrite()
         {
             Start(6, 8);
-            Assert.Contains("\"code\":11, \"msg\": \"Port not open: ", host.WaitFor("\"code\":"));
+            JsonElement notOpen = JsonDocument.Parse(host.WaitFor("\"code\":")).RootElement;
+            Assert.True(notOpen.GetProperty("error").GetBoolean());
+            Assert.Equal(11, notOpen.GetProperty("code").GetInt32());
+            Assert.StartsWith("Port not open: ", notOpen.GetProperty("msg").GetString());
 
             instruments.SendPaperWhite();
             instruments.SendScan2Machine(0);
             Assert.Contains("\"code\":12", host.WaitFor("\"code\":"));
-            Assert.Contains("\"code\":11, \"msg\": \"Write failed: ", host.WaitFor("\"code\":"));
+            JsonElement writeFailed = JsonDocument.Parse(host.WaitFor("\"code\":")).RootElement;
+            Assert.True(writeFailed.GetProperty("error").GetBoolean());
+            Assert.StartsWith("Write failed: ", writeFailed.GetProperty("msg").GetString());
         }
 
         [Fact]
@@ -241,6 +248,36 @@ namespace ScanInstruments.Tests
             {
                 File.Delete(demo);
             }
+        }
+    }
+
+    /// <summary>
+    /// The settings and the log folder, which no job of Instruments reaches yet.
+    /// </summary>
+    public sealed class ConfigAndLogFilesTests
+    {
+        [Fact]
+        public void ConfigFindsASettingWhateverTheCaseOfItsName()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "scaninstruments-tests.cfg");
+            File.WriteAllText(file, "[GENERAL]\r\nSerial=COM3\r\nLogActive=1\r\n");
+            Config.LoadFile(file);
+            Assert.Equal("COM3", Config.Serial);
+
+            Config.InstrumentName = "RS400";
+            Assert.Equal("RS400", Config.GetSetting("GENERAL", "InstrumentName", "RS800"));
+        }
+
+        [Fact]
+        public void DeleteAllLogsKeepsAFileWhoseNameIsNoDate()
+        {
+            string folder = Directory.CreateTempSubdirectory("scaninstruments-logs").FullName;
+            File.WriteAllText(Path.Combine(folder, "20200101_log.html"), string.Empty);
+            File.WriteAllText(Path.Combine(folder, "settings.cfg"), string.Empty);
+            LogFiles.m_LogPath = folder;
+            LogFiles.DeleteAllLogs(10);
+
+            Assert.Equal(new[] { "settings.cfg" }, Directory.GetFiles(folder).Select(Path.GetFileName));
         }
     }
 }

@@ -12,7 +12,7 @@ namespace InstrumentProtocols
         {
             try
             {
-                ScanInstruments.MyClientPipe.WriteLine("{\"type\": \"message\", \"error\":" + _error.ToString() + ", \"code\":" + _code.ToString() + ", \"msg\": \"" + _message + "\"}");
+                ScanInstruments.MyClientPipe.WriteLine("{\"type\": \"message\", \"error\":" + (_error ? "true" : "false") + ", \"code\":" + _code.ToString() + ", \"msg\": " + Newtonsoft.Json.JsonConvert.ToString(_message) + "}");
             }
             catch
             {

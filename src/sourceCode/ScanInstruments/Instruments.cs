@@ -76,7 +76,7 @@ namespace ScanInstruments
         {
             try
             {
-                MyClientPipe.WriteLine("{\"type\": \"message\", \"error\":" + _error.ToString() + ", \"code\":" + _code.ToString() + ", \"msg\": \"" + _message + "\"}");
+                MyClientPipe.WriteLine("{\"type\": \"message\", \"error\":" + (_error ? "true" : "false") + ", \"code\":" + _code.ToString() + ", \"msg\": " + JsonConvert.ToString(_message) + "}");
             }
             catch
             {

@@ -299,7 +299,7 @@ namespace InstrumentProtocols
                 _reflectanceSpec[0] = (_paperDensity / _reflectanceSpec[0]);
                 for (int i = 1; i < (_list.Count - 1); i++)
                 {
-                    _reflectanceSpec[i] = ((_paperDensity / _reflectanceSpec[i - 1]) * 0.3) + ((_paperDensity / _reflectanceSpec[i]) * 0.4) + ((_paperDensity / _reflectanceSpec[i + 1]) * 0.3);
+                    _reflectanceSpec[i] = (_reflectanceSpec[i - 1] * 0.3) + ((_paperDensity / _reflectanceSpec[i]) * 0.4) + ((_paperDensity / _reflectanceSpec[i + 1]) * 0.3);
                 }
                 _reflectanceSpec[(_list.Count - 1)] = _paperDensity / _reflectanceSpec[(_list.Count - 1)];
             }

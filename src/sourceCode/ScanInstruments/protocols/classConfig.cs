@@ -75,8 +75,8 @@ namespace InstrumentProtocols
                                 if (currentSection == null)
                                     currentSection = "ROOT";
 
-                                sectionPair.Section = currentSection;
-                                sectionPair.Key = keyPair[0];
+                                sectionPair.Section = currentSection.ToUpper();
+                                sectionPair.Key = keyPair[0].ToUpper();
 
                                 if (keyPair.Length > 1)
                                     value = keyPair[1];
@@ -102,8 +102,8 @@ namespace InstrumentProtocols
         public static string GetSetting(string sectionName, string settingName, string Default)
         {
             SectionPair sectionPair;
-            sectionPair.Section = sectionName;
-            sectionPair.Key = settingName;
+            sectionPair.Section = sectionName.ToUpper();
+            sectionPair.Key = settingName.ToUpper();
             string currentVal = "";
 
             if (keyPairs.ContainsKey(sectionPair) == false)

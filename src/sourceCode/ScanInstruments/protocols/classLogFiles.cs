@@ -181,8 +181,7 @@ namespace InstrumentProtocols
                     string sYear = sFileName.Substring(0, 4) + "/";
                     string sMonth = sFileName.Substring(4, 2) + "/";
                     string sDay = sFileName.Substring(6, 2);
-                    DateTime.TryParse(sYear + sMonth + sDay, out dtFile);
-                    if ((_today.Subtract(dtFile).Days > _olderThenDays))
+                    if (DateTime.TryParse(sYear + sMonth + sDay, out dtFile) && (_today.Subtract(dtFile).Days > _olderThenDays))
                     {
                         try
                         {
