@@ -276,10 +276,6 @@ namespace ScanInstruments
                     break;
 
             }
-            string sConsName = Enum.GetName(typeof(enConsole), ActiveConsole);
-           
-
-
             #endregion
             if (logFile != string.Empty)
             {

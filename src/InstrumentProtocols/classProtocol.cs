@@ -269,7 +269,7 @@ namespace InstrumentProtocols
         public virtual int GetChecksum(byte[] _cmd, int _size, ref byte[] _CRC)
         {
             if (_size <= 0)
-                return 0; ;
+                return 0;
 
             int sunmAux = 0;
 
