@@ -65,8 +65,8 @@ namespace ScanInstruments
             ActiveConsole = enConsole.NONE;
             CurrentScan = new ScanData();
             CurrentScan.measureParam.PatchSize = 10;
-            LogFiles.m_LogPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "DI", "InkZonePerfect8", "scaninstrument");
-            System.IO.Directory.CreateDirectory(LogFiles.m_LogPath);
+            LogFiles.LogPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "DI", "InkZonePerfect8", "scaninstrument");
+            System.IO.Directory.CreateDirectory(LogFiles.LogPath);
         }
         #endregion
 

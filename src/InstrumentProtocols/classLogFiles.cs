@@ -20,7 +20,7 @@ namespace InstrumentProtocols
 
         #region Public Functions
 
-        public static string m_LogPath
+        public static string LogPath
         {
             get { return m_strLogPath; }
             set { m_strLogPath = value; }

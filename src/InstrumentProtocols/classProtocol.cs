@@ -271,14 +271,14 @@ namespace InstrumentProtocols
             if (_size <= 0)
                 return 0;
 
-            int sunmAux = 0;
+            int sumAux = 0;
 
             for (int i = 0; i < _size; i++)
             {
-                sunmAux = _cmd[i] + sunmAux;
+                sumAux = _cmd[i] + sumAux;
             }
-            _CRC[0] = (byte)(sunmAux / 256);
-            _CRC[1] = (byte)(sunmAux % 256);
+            _CRC[0] = (byte)(sumAux / 256);
+            _CRC[1] = (byte)(sumAux % 256);
 
             return 2;
         }

@@ -274,7 +274,7 @@ namespace ScanInstruments.Tests
             string folder = Directory.CreateTempSubdirectory("scaninstruments-logs").FullName;
             File.WriteAllText(Path.Combine(folder, "20200101_log.html"), string.Empty);
             File.WriteAllText(Path.Combine(folder, "settings.cfg"), string.Empty);
-            LogFiles.m_LogPath = folder;
+            LogFiles.LogPath = folder;
             LogFiles.DeleteAllLogs(10);
 
             Assert.Equal(new[] { "settings.cfg" }, Directory.GetFiles(folder).Select(Path.GetFileName));
